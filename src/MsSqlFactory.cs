@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CloudStairsFramework.Domain.Communication;
 using CloudStairsFramework.Domain.Configuration;
 using CloudStairsFramework.Domain.DocumentDeployment;
 using CloudStairsFramework.Domain.Environments;

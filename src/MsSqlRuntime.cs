@@ -6,7 +6,6 @@ using System.Linq;
 using CloudStairsFramework.Domain.Configuration;
 using CloudStairsFramework.Domain.Environments;
 using System.Xml.Serialization;
-using CloudStairsFramework.Domain.ApplicationSettings;
 using CloudStairsFramework.Domain.DocumentDeployment;
 using CloudStairsFramework.Domain.DocumentDeployment.Table;
 using MsSqlEnvironment.Deployments;
@@ -109,7 +108,7 @@ namespace MsSqlEnvironment
                     // match leaves the default pair, whose Key is null.
                     var deploymentConfig = _deploymentItemHandlers.Where(dih => dih.Key().Name == deployment.Key).FirstOrDefault();
                     if (deploymentConfig.Key == null)
-                        throw new ApplicationException(string.Format("Unsupported deployment type: ${0}", deployment));
+                        throw new ApplicationException(string.Format("Unsupported deployment type: {0}", deployment.Key));
 
                     foreach (var itemConfigXml in deployment.Value)
                     {
