@@ -62,7 +62,7 @@ namespace MsSqlEnvironment
             using (var stringWriter = new StringWriter())
             using (var textWriter = XmlWriter.Create(stringWriter, settings))
             {
-                serializer.Serialize(stringWriter, settingsDto);
+                serializer.Serialize(textWriter, settingsDto);
                 return stringWriter.ToString();
             }
         }
