@@ -31,17 +31,15 @@ namespace MsSqlEnvironment.Deployments
                 createCommand.ExecuteNonQuery();
             }
 
-            var columnCount = tableItemData.TableData.Count();
+            var rowCount = tableItemData.TableData.Count();
             // With no rows, the table still exists but stays empty.
-            if (columnCount == 0)
+            if (rowCount == 0)
             {
                 return;    
             }
             
-            // The parameter count comes from the first row. Every row must have that many values,
-            // because they are assigned by position.
-            var dataRowCount = tableItemData.TableData.First().Count();
-
+            // AddSqlParameters takes the parameter count from the first row. Every row must have
+            // that many values, because they are assigned by position.
             // One prepared command is reused for all rows, and only the parameter values change
             // between executions.
             using (var insertCommand = AddSqlParameters(_sqlConnection.CreateCommand(), tableItemData))
